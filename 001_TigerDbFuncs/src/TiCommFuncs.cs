@@ -274,6 +274,23 @@ public class TiCommFuncs
     }
     #endregion
 
+    #region "InvokeSP_CalcOrderCost"
+    public static void InvokeSP_CalcOrderCost(string sOrderNo)
+    {
+        string sConn = ConfigurationSettings.AppSettings["Ti_DbConnectionString"];
+        using (SqlConnection conn = new SqlConnection(sConn))
+        {
+            conn.Open();
+            SqlCommand SP_Command = new SqlCommand("SP_CalcOrderCost", conn);
+            SP_Command.CommandTimeout = 1800;
+            SP_Command.CommandType = CommandType.StoredProcedure;
+            SP_Command.Parameters.Add("@OrderNo", SqlDbType.VarChar, 30);
+            SP_Command.Parameters["@OrderNo"].Value = sOrderNo;
+            SP_Command.ExecuteNonQuery();
+        }
+    }
+    #endregion
+
     #region "AddShowDetailClick"
     public static void AddShowDetailClick(GridViewRowEventArgs e)
     {

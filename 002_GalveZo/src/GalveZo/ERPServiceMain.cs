@@ -7,11 +7,7 @@ using System.Text;
 using System.Threading;
 using WEB.DBUtility;
 using System.Data.SqlClient;
-using Brother.RTS.Proto.SNMP.Common;
 using System.Web.UI;
-using co;
-using OA;
-using CommonFuncs;
 using System.Runtime.InteropServices;
 
 
