@@ -350,10 +350,10 @@ namespace GalveZo
             ERPServiceMain.sBalanceStartDateTime = string.Format("{0}/{1:D2}/{2} 00:00:00", iLastYear, iLastMonth, "01");
             if (!ERPServiceMain.bStockDownByDay)
             {
-                ERPServiceMain.sThisTimeBalanceName = string.Format("{0}{1:D2}", iLastYear, iLastMonth);
+                ERPServiceMain.sThisTimeBalanceName = System.DateTime.Now.ToString("yyyy-MM");
             }
             else
-                ERPServiceMain.sThisTimeBalanceName = string.Format("{0}{1:D2}", iLastYear, iLastMonth);
+                ERPServiceMain.sThisTimeBalanceName = System.DateTime.Now.ToString("yyyy-MM-dd");
             DataTable dt, dtStockRecs;
             dt = ERPServiceMain.db.GetTable("select top 2 createdate as LastDownDay,convert(varchar(10),createdate,120) as LastDownDayStr,id,BackupMonth,CreateMan,CurMonthRemainTotalMoney,DownType,LastBackupMonth,DownStartDate from TbStockDownMain order by createdate desc");
             if (dt.Rows.Count > 0)
