@@ -1,0 +1,13 @@
+#!/usr/bin/env bash
+# Starts the GalveZoUlti service as Windows would: PostgreSQL and the SQL Server stand-in, the
+# service's ImagePath in Mono's registry (MONO_REGISTRY_PATH), then mono-service in the
+# foreground. SIGTERM or Ctrl-C stops it. Its log: 002_GalveZo/bin/Debug/net48/log/log_<date>.txt
+set -euo pipefail
+root=$(cd "$(dirname "$0")/.." && pwd)
+dotnet build "$root/002_GalveZo" -nologo -v q
+bash "$root/scripts/db.sh"
+bin="$root/002_GalveZo/bin/Debug/net48"
+export MONO_IOMAP=all MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$root/.registry} IMAGE_PATH="$bin/GalveZo.exe"
+csharp -e 'var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\GalveZoUlti"); key.SetValue("ImagePath", System.Environment.GetEnvironmentVariable("IMAGE_PATH")); key.Close();'
+cd "$bin"
+exec mono-service --no-daemon -l:"$bin/GalveZo.lock" GalveZo.exe "$@"
