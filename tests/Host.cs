@@ -36,10 +36,14 @@ namespace GalveZo.Tests
             File.WriteAllText(Path.Combine(sServiceDir, "ServiceCfg.ini"), "[Option]\n" + sOptions.Replace(";", "\n") + "\n");
         }
 
-        // Empties the stock tables and gives TbStock two rows.
+        // Empties the stock and document tables and gives TbStock two rows.
         public static void ResetStock()
         {
-            db.RunSql("delete from TbStockDownMain; delete from TbStockDownList; delete from TbStock; " +
+            foreach (string sTable in new[] { "TbStockDownMain", "TbStockDownList", "TbStock", "TbStockInMain", "TbStockInDetail",
+                "TbStockOutMain", "TbStockOutDetail", "TbStockReturnDetail", "TbFPdAllocationMain", "TbFPdAllocationList",
+                "TbStockCheckMain", "TbStockCheckDetail", "TbOrder" })
+                db.RunSql("delete from " + sTable);
+            db.RunSql(
                 "insert into TbStock (PartNo, StockCode, StockQty, StockWt, StockPrice) values ('P1', 'S1', 10, 100, 5); " +
                 "insert into TbStock (PartNo, StockCode, StockQty, StockWt, StockPrice) values ('P2', 'S1', 3, 30, 2)");
         }

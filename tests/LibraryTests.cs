@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Linq;
 using Xunit;
@@ -65,6 +67,44 @@ namespace GalveZo.Tests
             Assert.Equal(new[] { 2023, 12 }, new[] { iYear, iMonth });
             ServicePub.GetLastMonth(ref iYear, ref iMonth);
             Assert.Equal(new[] { 2023, 11 }, new[] { iYear, iMonth });
+        }
+
+        [Fact]
+        public void ProceduresLookBarcodesUpAndCountNumbersUp()
+        {
+            Host.db.RunSql("delete from TbMaxNo; delete from TbBarcode; insert into TbBarcode (Barcode, Item, Rev, SN) values ('B-1', 'ITEM-9', 'A', 'SN-77')");
+            using (var conn = new SqlConnection(ConfigurationManager.AppSettings["Ti_DbConnectionString"]))
+            {
+                conn.Open();
+                string sSn = "";
+                Assert.Equal("ITEM-9", TiCommFuncs.ExeCuteProcedure(conn, "B-1", ref sSn));
+                Assert.Equal("SN-77", sSn);
+                Assert.Equal("", TiCommFuncs.ExeCuteProcedure(conn, "B-0", ref sSn));
+                Assert.Equal("", sSn);
+                Assert.Equal("0001", TiCommFuncs.ExeProcedureGetMaxNo(conn, "TbOrder", 4));
+                Assert.Equal("0002", TiCommFuncs.ExeProcedureGetMaxNo(conn, "TbOrder", 4));
+            }
+            Assert.Equal("SN-77", new TiCommFuncs().QuerySql("select SN from TbBarcode").Tables[0].Rows[0]["SN"]);
+        }
+
+        [Fact]
+        public void AccountStateIsReadAndSetOnTheNamedTable()
+        {
+            Host.db.RunSql("drop table if exists TbAccountTest; create table TbAccountTest (id int, DownYear int, DownMonth int, EvalYear int, EvalMonth int, IsDone varchar(5), Note varchar(20)); " +
+                "insert into TbAccountTest values (1, 2026, 5, 2026, 4, null, null)");
+            bool bExist;
+            Assert.False(ServicePub.IsAccountDone("TbAccountTest", 2026, 6, out bExist));
+            Assert.False(bExist);
+            Assert.False(ServicePub.IsAccountDone("TbAccountTest", 2026, 5, out bExist));
+            Assert.True(bExist);
+            Assert.False(ServicePub.IsAccountRecDone("TbAccountTest", 2026, 5, 2026, 4, out bExist));
+            Assert.True(bExist);
+            ServicePub.SetAccountDone("TbAccountTest", 2026, 5);
+            Assert.True(ServicePub.IsAccountDone("TbAccountTest", 2026, 5, out bExist));
+            Assert.True(ServicePub.IsAccountRecDone("TbAccountTest", 2026, 5, 2026, 4, out bExist));
+            Assert.False(ServicePub.IsAccountRecDone("TbAccountTest", 2026, 5, 2026, 3, out bExist));
+            ServicePub.SetFieldValue("TbAccountTest", "id", "1", "Note", "'已核算'");
+            Assert.Equal("已核算", Host.Scalar("select Note from TbAccountTest"));
         }
     }
 }
