@@ -7,7 +7,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$root/002_GalveZo" -nologo -v q
 bash "$root/scripts/db.sh"
 bin="$root/002_GalveZo/bin/Debug/net48"
-export MONO_IOMAP=all MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$root/.registry} IMAGE_PATH="$bin/GalveZo.exe"
-csharp -e 'var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\GalveZoUlti"); key.SetValue("ImagePath", System.Environment.GetEnvironmentVariable("IMAGE_PATH")); key.Close();'
+export MONO_IOMAP=all MONO_REGISTRY_PATH=${MONO_REGISTRY_PATH:-$root/.registry}
+bash "$root/scripts/register.sh" GalveZoUlti "$bin/GalveZo.exe"
 cd "$bin"
 exec mono-service --no-daemon -l:"$bin/GalveZo.lock" GalveZo.exe "$@"
