@@ -10,6 +10,33 @@ namespace GalveZo.Tests
 {
     public class PageTests
     {
+        // The web site's own application domain, as ASP.NET gives it, so that its configuration
+        // stays apart from the service's.
+        static readonly AppDomain web = CreateWebDomain();
+
+        static AppDomain CreateWebDomain()
+        {
+            AppDomain domain = AppDomain.CreateDomain("web", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData(".appVPath", "/");
+            return domain;
+        }
+
+        // Runs a test in the web domain; a failure there comes back as its text.
+        static void InWeb(CrossAppDomainDelegate test)
+        {
+            web.SetData("test", test);
+            web.DoCallBack(RunTest);
+            string sError = (string)web.GetData("error");
+            Assert.True(sError == null, sError);
+        }
+
+        static void RunTest()
+        {
+            AppDomain.CurrentDomain.SetData("error", null);
+            try { ((CrossAppDomainDelegate)AppDomain.CurrentDomain.GetData("test"))(); }
+            catch (Exception ex) { AppDomain.CurrentDomain.SetData("error", ex.ToString()); }
+        }
+
         // A page of the ERP's web site, calling the helpers while it loads.
         class ErpPage : Page
         {
@@ -28,7 +55,6 @@ namespace GalveZo.Tests
         // A request of the web site, with a session, answered into the returned writer.
         static StringWriter Request(params string[] session)
         {
-            AppDomain.CurrentDomain.SetData(".appVPath", "/");
             var output = new StringWriter();
             HttpContext.Current = new HttpContext(new HttpRequest("", "http://localhost/Default.aspx", ""), new HttpResponse(output));
             var items = new SessionStateItemCollection();
@@ -50,55 +76,64 @@ namespace GalveZo.Tests
         [Fact]
         public void GridRowHelpersAddTheirScriptsToTheRightControlsOnly()
         {
-            var row = new GridViewRow(0, 0, DataControlRowType.DataRow, DataControlRowState.Normal);
-            LinkButton detail = Link(row, "lbDetail", "7"), edit = Link(row, "Edit"), plainDelete = Link(row, "Delete");
-            var field = new CommandField { ShowDeleteButton = true, ShowEditButton = true, ButtonType = ButtonType.Link };
-            var fieldCell = new DataControlFieldCell(field);
-            field.Initialize(false, new GridView());
-            field.InitializeCell(fieldCell, DataControlCellType.DataCell, DataControlRowState.Normal, 0);
-            row.Cells.Add(fieldCell);
-            var args = new GridViewRowEventArgs(row);
+            InWeb(() =>
+            {
+                var row = new GridViewRow(0, 0, DataControlRowType.DataRow, DataControlRowState.Normal);
+                LinkButton detail = Link(row, "lbDetail", "7"), edit = Link(row, "Edit"), plainDelete = Link(row, "Delete");
+                var field = new CommandField { ShowDeleteButton = true, ShowEditButton = true, ButtonType = ButtonType.Link };
+                var fieldCell = new DataControlFieldCell(field);
+                field.Initialize(false, new GridView());
+                field.InitializeCell(fieldCell, DataControlCellType.DataCell, DataControlRowState.Normal, 0);
+                row.Cells.Add(fieldCell);
+                var args = new GridViewRowEventArgs(row);
 
-            TiCommFuncs.AddShowDetailClick(args);
-            TiCommFuncs.RowDelete(args);
-            TiCommFuncs.RowHeight(args);
-            Assert.Equal("ShowDetail(7)", detail.Attributes["onclick"]);
-            Assert.Null(edit.Attributes["onclick"]);
-            Assert.Null(plainDelete.Attributes["onclick"]);
-            foreach (Control c in fieldCell.Controls)
-                if (c is LinkButton)
-                    Assert.Equal(((LinkButton)c).CommandName == "Delete" ? "return confirm('您真的要删除这条记录吗？')" : null, ((LinkButton)c).Attributes["onclick"]);
-            Assert.Contains("#6699ff", row.Attributes["onmouseover"]);
+                TiCommFuncs.AddShowDetailClick(args);
+                TiCommFuncs.RowDelete(args);
+                TiCommFuncs.RowHeight(args);
+                Assert.Equal("ShowDetail(7)", detail.Attributes["onclick"]);
+                Assert.Null(edit.Attributes["onclick"]);
+                Assert.Null(plainDelete.Attributes["onclick"]);
+                foreach (Control c in fieldCell.Controls)
+                    if (c is LinkButton)
+                        Assert.Equal(((LinkButton)c).CommandName == "Delete" ? "return confirm('您真的要删除这条记录吗？')" : null, ((LinkButton)c).Attributes["onclick"]);
+                Assert.Contains("#6699ff", row.Attributes["onmouseover"]);
 
-            var header = new GridViewRow(0, 0, DataControlRowType.Header, DataControlRowState.Normal);
-            TiCommFuncs.RowHeight(new GridViewRowEventArgs(header));
-            Assert.Null(header.Attributes["onmouseover"]);
+                var header = new GridViewRow(0, 0, DataControlRowType.Header, DataControlRowState.Normal);
+                TiCommFuncs.RowHeight(new GridViewRowEventArgs(header));
+                Assert.Null(header.Attributes["onmouseover"]);
+            });
         }
 
         [Fact]
         public void PageMessagesAlertAndCookieAreWrittenIntoTheResponse()
         {
-            StringWriter output = Request();
-            var page = new ErpPage();
-            page.ProcessRequest(HttpContext.Current);
-            string sHtml = output.ToString();
-            Assert.Contains("<script>alert('保存成功')</script>", sHtml);
-            Assert.Contains("if ( window.confirm('继续?')) {  window.location.href='Yes.aspx' } else {window.location.href='No.aspx' };", sHtml);
-            Assert.Contains("if ( window.confirm('关闭?')) {  window.location.href='Home.aspx' } else {window.opener=null;", sHtml);
-            Assert.Contains("if ( window.confirm('跳转?')) {  window.location.href='A.aspx' } else {window.location.href='B.aspx' };", sHtml);
-            Assert.True(page.ClientScript.IsStartupScriptRegistered(typeof(ErpPage), ""));
-            Assert.Equal("张三", HttpContext.Current.Response.Cookies["ytUser"].Value);
-            Assert.Equal(DateTime.MaxValue, HttpContext.Current.Response.Cookies["ytUser"].Expires);
+            InWeb(() =>
+            {
+                StringWriter output = Request();
+                var page = new ErpPage();
+                page.ProcessRequest(HttpContext.Current);
+                string sHtml = output.ToString();
+                Assert.Contains("<script>alert('保存成功')</script>", sHtml);
+                Assert.Contains("if ( window.confirm('继续?')) {  window.location.href='Yes.aspx' } else {window.location.href='No.aspx' };", sHtml);
+                Assert.Contains("if ( window.confirm('关闭?')) {  window.location.href='Home.aspx' } else {window.opener=null;", sHtml);
+                Assert.Contains("if ( window.confirm('跳转?')) {  window.location.href='A.aspx' } else {window.location.href='B.aspx' };", sHtml);
+                Assert.True(page.ClientScript.IsStartupScriptRegistered(typeof(ErpPage), ""));
+                Assert.Equal("张三", HttpContext.Current.Response.Cookies["ytUser"].Value);
+                Assert.Equal(DateTime.MaxValue, HttpContext.Current.Response.Cookies["ytUser"].Expires);
+            });
         }
 
         [Fact]
         public void CheckPowerAsksForALoginAndLetsEachManTypeSeeItsOrders()
         {
-            Assert.Contains("您没有登录!", Check("客户订单"));
-            foreach (var power in new[] { new[] { "客户", "客户订单" }, new[] { "供应商", "采购订单" }, new[] { "公司主管", "客户订单" }, new[] { "公司主管", "采购订单" } })
-                Assert.Equal("", Check(power[1], "ytCompany", "星河", "uManType", power[0]));
-            Assert.Contains("您没有权限查看!", Check("采购订单", "ytCompany", "星河", "uManType", "客户"));
-            Assert.Contains("您没有权限查看!", Check("客户订单", "ytCompany", "星河", "uManType", "供应商"));
+            InWeb(() =>
+            {
+                Assert.Contains("您没有登录!", Check("客户订单"));
+                foreach (var power in new[] { new[] { "客户", "客户订单" }, new[] { "供应商", "采购订单" }, new[] { "公司主管", "客户订单" }, new[] { "公司主管", "采购订单" } })
+                    Assert.Equal("", Check(power[1], "ytCompany", "星河", "uManType", power[0]));
+                Assert.Contains("您没有权限查看!", Check("采购订单", "ytCompany", "星河", "uManType", "客户"));
+                Assert.Contains("您没有权限查看!", Check("客户订单", "ytCompany", "星河", "uManType", "供应商"));
+            });
         }
 
         static string Check(string sPowerType, params string[] session)
@@ -112,11 +147,14 @@ namespace GalveZo.Tests
         [Fact]
         public void SessionGettersReadTheirKeys()
         {
-            Request();
-            Assert.Equal("", TiCommFuncs.GetUser() + TiCommFuncs.GetContact() + TiCommFuncs.GetManType() + TiCommFuncs.GetPOSendNo() + TiCommFuncs.GetWWSendNo());
-            Request("ytUser", "张三", "ytContact", "李四", "ytCompany", "星河", "YT_PONO", "PO-1", "YT_WWNO", "WW-2");
-            Assert.Equal(new[] { "张三", "李四", "星河", "PO-1", "WW-2" },
-                new[] { TiCommFuncs.GetUser(), TiCommFuncs.GetContact(), TiCommFuncs.GetManType(), TiCommFuncs.GetPOSendNo(), TiCommFuncs.GetWWSendNo() });
+            InWeb(() =>
+            {
+                Request();
+                Assert.Equal("", TiCommFuncs.GetUser() + TiCommFuncs.GetContact() + TiCommFuncs.GetManType() + TiCommFuncs.GetPOSendNo() + TiCommFuncs.GetWWSendNo());
+                Request("ytUser", "张三", "ytContact", "李四", "ytCompany", "星河", "YT_PONO", "PO-1", "YT_WWNO", "WW-2");
+                Assert.Equal(new[] { "张三", "李四", "星河", "PO-1", "WW-2" },
+                    new[] { TiCommFuncs.GetUser(), TiCommFuncs.GetContact(), TiCommFuncs.GetManType(), TiCommFuncs.GetPOSendNo(), TiCommFuncs.GetWWSendNo() });
+            });
         }
     }
 }
