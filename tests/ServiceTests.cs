@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.ServiceProcess;
 using System.Threading;
@@ -44,6 +45,14 @@ namespace GalveZo.Tests
             Assert.Contains("读取上传参数错误", Host.Log(Host.sServiceDir));
             Assert.False(ERPServiceMain.bSingleCalcu);
             Assert.Null(typeof(ERPServiceMain).GetField("timer", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+        }
+
+        [Fact]
+        public void MainKeepsTheOperationYearAndMonthOfThreeArguments()
+        {
+            Type program = typeof(ERPServiceMain).Assembly.GetType("GalveZo.Program");
+            program.GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new[] { "Cost", "2026", "5" } });
+            Assert.Equal(new object[] { 3, "Cost", 2026, 5 }, new[] { "argc", "sOpType", "iYear", "iMonth" }.Select(f => program.GetField(f).GetValue(null)));
         }
 
         // The install folder as installutil leaves it, run by mono-service as the service manager would.
