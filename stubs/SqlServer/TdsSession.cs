@@ -43,6 +43,10 @@ class TdsSession
                 Send(w.ToArray());
             }
         }
+        catch (Exception ex) when (!(ex is IOException))
+        {
+            Console.Error.WriteLine("connection closed: " + ex.Message);
+        }
         catch (IOException) { }
         finally
         {
