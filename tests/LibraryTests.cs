@@ -9,10 +9,14 @@ namespace GalveZo.Tests
 {
     public class LibraryTests
     {
+        public LibraryTests()
+        {
+            Assert.NotNull(Host.sWatcherDir); // the GmtFileWatcher service is registered
+        }
+
         [Fact]
         public void IniKeysWrittenInTheWatcherFolderMakeTheConnectionString()
         {
-            Assert.NotNull(Host.sWatcherDir);
             TiCommFuncs.WriteIniKeys("ServerOption", "Server", "old", "ServerCfg.ini");
             TiCommFuncs.WriteIniKeys("ServerOption", "Server", "127.0.0.1,1433", "ServerCfg.ini");
             TiCommFuncs.WriteIniKeys("ServerOption", "DBName", "GalveZo", "ServerCfg.ini");
