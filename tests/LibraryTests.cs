@@ -28,13 +28,14 @@ namespace GalveZo.Tests
         }
 
         [Fact]
-        public void DesRoundTripsAndGivesTheInputBackOnABadKeyOrInput()
+        public void DesRoundTripsAndFailsOnABadKeyOrInput()
         {
             string sSecret = TiCommFuncs.EncryptDES("条码 A-001", "Key12345");
             Assert.NotEqual("条码 A-001", sSecret);
             Assert.Equal("条码 A-001", TiCommFuncs.DecryptDES(sSecret, "Key12345"));
-            Assert.Equal("text", TiCommFuncs.EncryptDES("text", "short"));
-            Assert.Equal("not base64!", TiCommFuncs.DecryptDES("not base64!", "Key12345"));
+            Assert.ThrowsAny<Exception>(() => TiCommFuncs.EncryptDES("text", "short"));
+            Assert.ThrowsAny<Exception>(() => TiCommFuncs.DecryptDES(sSecret, "short"));
+            Assert.ThrowsAny<Exception>(() => TiCommFuncs.DecryptDES("not base64!", "Key12345"));
         }
 
         [Fact]

@@ -111,7 +111,7 @@ public class TiCommFuncs
         }
         catch
         {
-            return encryptString;
+            throw;
         }
     }
 
@@ -135,7 +135,7 @@ public class TiCommFuncs
         }
         catch
         {
-            return decryptString;
+            throw;
         }
     }
 
