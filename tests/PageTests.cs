@@ -40,14 +40,20 @@ namespace GalveZo.Tests
         // A page of the ERP's web site, calling the helpers while it loads.
         class ErpPage : Page
         {
+            protected override void OnInit(EventArgs e)
+            {
+                base.OnInit(e);
+                Controls.Add(new System.Web.UI.HtmlControls.HtmlForm());
+            }
+
             protected override void OnLoad(EventArgs e)
             {
                 base.OnLoad(e);
-                TiCommFuncs.ShowMessage(this, "保存成功");
+                TiCommFuncs.ShowMessage(this, "物料 'P1' 已保存");
                 TiCommFuncs.ShowMessage(this, "继续?", "Yes.aspx", "No.aspx");
                 TiCommFuncs.ShowMessage("关闭?", "Home.aspx");
                 TiCommFuncs.ShowMessage("跳转?", "A.aspx", "B.aspx");
-                TigerDbFuncs.PubFuncs.PageAlert(this, "提示");
+                TigerDbFuncs.PubFuncs.PageAlert(this, "第一行\n'第二行'");
                 TiCommFuncs.CreateCookie(this, "ytUser", "张三");
             }
         }
@@ -113,7 +119,8 @@ namespace GalveZo.Tests
                 var page = new ErpPage();
                 page.ProcessRequest(HttpContext.Current);
                 string sHtml = output.ToString();
-                Assert.Contains("<script>alert('保存成功')</script>", sHtml);
+                Assert.Contains("<script>alert('物料 \\u0027P1\\u0027 已保存')</script>", sHtml);
+                Assert.Contains("alert('第一行\\n\\u0027第二行\\u0027')", sHtml);
                 Assert.Contains("if ( window.confirm('继续?')) {  window.location.href='Yes.aspx' } else {window.location.href='No.aspx' };", sHtml);
                 Assert.Contains("if ( window.confirm('关闭?')) {  window.location.href='Home.aspx' } else {window.opener=null;", sHtml);
                 Assert.Contains("if ( window.confirm('跳转?')) {  window.location.href='A.aspx' } else {window.location.href='B.aspx' };", sHtml);

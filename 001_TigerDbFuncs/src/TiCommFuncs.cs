@@ -352,14 +352,14 @@ public class TiCommFuncs
     #region "ShowMessage"
     public static void ShowMessage(Page p, string sMsg)
     {
-        p.Response.Write("<script>alert('" + sMsg + "')</script>");
+        p.Response.Write("<script>alert('" + HttpUtility.JavaScriptStringEncode(sMsg) + "')</script>");
     }
     #endregion
 
     #region "ShowMessage"
     public static void ShowMessage(System.Web.UI.Page p, string strMsg, string strUrl_Yes, string strUrl_No)
     {
-        p.Response.Write("<Script Language='JavaScript'>if ( window.confirm('" + strMsg + "')) {  window.location.href='" + strUrl_Yes + "' } else {window.location.href='" + strUrl_No + "' };</script>");
+        p.Response.Write("<Script Language='JavaScript'>if ( window.confirm('" + HttpUtility.JavaScriptStringEncode(strMsg) + "')) {  window.location.href='" + strUrl_Yes + "' } else {window.location.href='" + strUrl_No + "' };</script>");
     }
     #endregion
 
@@ -367,7 +367,7 @@ public class TiCommFuncs
     public static void ShowMessage(string strMsg, string strUrl_Yes)
     {
         HttpResponse p = System.Web.HttpContext.Current.Response;
-        p.Write("<Script Language='JavaScript'>if ( window.confirm('" + strMsg + "')) {  window.location.href='" + strUrl_Yes + "' } else {window.opener=null;window.open('','_self','');window.close();};</script>");
+        p.Write("<Script Language='JavaScript'>if ( window.confirm('" + HttpUtility.JavaScriptStringEncode(strMsg) + "')) {  window.location.href='" + strUrl_Yes + "' } else {window.opener=null;window.open('','_self','');window.close();};</script>");
     }
     #endregion
 
@@ -375,7 +375,7 @@ public class TiCommFuncs
     public static void ShowMessage(string strMsg, string strUrl_Yes, string strUrl_No)
     {
         HttpResponse p = System.Web.HttpContext.Current.Response;
-        p.Write("<Script Language='JavaScript'>if ( window.confirm('" + strMsg + "')) {  window.location.href='" + strUrl_Yes + "' } else {window.location.href='" + strUrl_No + "' };</script>");
+        p.Write("<Script Language='JavaScript'>if ( window.confirm('" + HttpUtility.JavaScriptStringEncode(strMsg) + "')) {  window.location.href='" + strUrl_Yes + "' } else {window.location.href='" + strUrl_No + "' };</script>");
     }
     #endregion
 

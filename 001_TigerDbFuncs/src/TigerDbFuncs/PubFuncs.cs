@@ -10,7 +10,7 @@ namespace TigerDbFuncs
          #region "PageAlert"
         public static void PageAlert(Page p, string sMessage)
         {
-            p.ClientScript.RegisterStartupScript(p.GetType(), "", "alert('" + sMessage + "')", true);            
+            p.ClientScript.RegisterStartupScript(p.GetType(), "", "alert('" + HttpUtility.JavaScriptStringEncode(sMessage) + "')", true);            
         }
         #endregion
     }
