@@ -135,18 +135,36 @@ namespace GalveZo.Tests
         {
             InWeb(() =>
             {
-                Assert.Contains("您没有登录!", Check("客户订单"));
+                string sHtml = Check("客户订单");
+                Assert.Contains("您没有登录!", sHtml);
+                Assert.DoesNotContain("订单内容", sHtml);
                 foreach (var power in new[] { new[] { "客户", "客户订单" }, new[] { "供应商", "采购订单" }, new[] { "公司主管", "客户订单" }, new[] { "公司主管", "采购订单" } })
-                    Assert.Equal("", Check(power[1], "ytCompany", "星河", "uManType", power[0]));
-                Assert.Contains("您没有权限查看!", Check("采购订单", "ytCompany", "星河", "uManType", "客户"));
+                    Assert.Equal("订单内容", Check(power[1], "ytCompany", "星河", "uManType", power[0]));
+                sHtml = Check("采购订单", "ytCompany", "星河", "uManType", "客户");
+                Assert.Contains("您没有权限查看!", sHtml);
+                Assert.DoesNotContain("订单内容", sHtml);
                 Assert.Contains("您没有权限查看!", Check("客户订单", "ytCompany", "星河", "uManType", "供应商"));
             });
+        }
+
+        // A protected page: its content follows the power check.
+        class OrderPage : Page
+        {
+            public string sPowerType;
+            protected override void OnLoad(EventArgs e)
+            {
+                base.OnLoad(e);
+                TiCommFuncs.CheckPower(this, sPowerType);
+                Response.Write("订单内容");
+            }
         }
 
         static string Check(string sPowerType, params string[] session)
         {
             StringWriter output = Request(session);
-            TiCommFuncs.CheckPower(null, sPowerType);
+            // ASP.NET's pipeline marks the handler's run so, and Response.End then ends the page.
+            typeof(HttpContext).GetMethod("BeginTimeoutPossible", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(HttpContext.Current, null);
+            new OrderPage { sPowerType = sPowerType }.ProcessRequest(HttpContext.Current);
             HttpContext.Current.Response.Flush();
             return output.ToString();
         }

@@ -389,6 +389,7 @@ public class TiCommFuncs
         if (TiCommFuncs.GetManType() == "")
         {
             TiCommFuncs.ShowMessage("您没有登录!是否现在就登录?", "UserLogin.aspx", "Default.aspx");
+            System.Web.HttpContext.Current.Response.End();
         }
         else
         {
@@ -399,6 +400,7 @@ public class TiCommFuncs
             {
 
                 TiCommFuncs.ShowMessage("您没有权限查看!是否跳转到首页？点取消关闭网页！", "Default.aspx");
+                System.Web.HttpContext.Current.Response.End();
             }
         }
     }
