@@ -177,7 +177,9 @@ public class TiCommFuncs
     public static string GetWindowsServiceInstallPath(string ServiceName)
     {
         string WindowsServiceRegistryKey = @"SYSTEM\CurrentControlSet\Services\" + ServiceName;
-        string WindowsServiceInstallPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(WindowsServiceRegistryKey).GetValue("ImagePath").ToString();
+        string WindowsServiceInstallPath;
+        using (Microsoft.Win32.RegistryKey ServiceKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(WindowsServiceRegistryKey))
+            WindowsServiceInstallPath = ServiceKey.GetValue("ImagePath").ToString();
         WindowsServiceInstallPath = WindowsServiceInstallPath.Replace("\"", String.Empty);
         System.IO.FileInfo file = new System.IO.FileInfo(WindowsServiceInstallPath);
         return file.Directory.ToString();
@@ -503,12 +505,14 @@ public class TiCommFuncs
         //from web.config
         string connectionStr = ConfigurationSettings.AppSettings["Ti_DbConnectionString"];
 
-        SqlConnection conn = new SqlConnection(connectionStr);
-        conn.Open();
-        SqlDataAdapter  sda = new SqlDataAdapter (sql, conn);
-        DataSet sds = new DataSet();
-        sda.Fill(ds);
-        conn.Close();
+        using (SqlConnection conn = new SqlConnection(connectionStr))
+        {
+            conn.Open();
+            SqlDataAdapter  sda = new SqlDataAdapter (sql, conn);
+            DataSet sds = new DataSet();
+            sda.Fill(ds);
+            conn.Close();
+        }
         return ds;
     }
 

@@ -17,6 +17,7 @@ namespace Town.Log
                 log.Source=sourceName;
             }
             log.WriteEntry(message,System.Diagnostics.EventLogEntryType.Error);
+            log.Dispose();
         }
         #endregion
     }
