@@ -86,7 +86,9 @@ namespace GalveZo
         public static string GetWindowsServiceInstallPath(string ServiceName)
         {
             string keyPath = @"SYSTEM\CurrentControlSet\Services\" + ServiceName;
-            string ImagePath = Registry.LocalMachine.OpenSubKey(keyPath).GetValue("ImagePath").ToString();
+            string ImagePath;
+            using (RegistryKey ServiceKey = Registry.LocalMachine.OpenSubKey(keyPath))
+                ImagePath = ServiceKey.GetValue("ImagePath").ToString();
             ImagePath = ImagePath.Replace("\"", string.Empty);
             FileInfo fi = new FileInfo(ImagePath);
             // Returns the folder of the executable named by the service's ImagePath registry

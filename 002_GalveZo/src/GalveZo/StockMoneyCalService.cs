@@ -222,6 +222,7 @@ namespace GalveZo
             catch (Exception exp)
             {
                 ERPServiceMain.WriteLog("计算库存价格错误：" + exp.Message + ",服务跳出处理程序!");
+                throw;
             }
         }
 
@@ -490,7 +491,8 @@ namespace GalveZo
                         ERPServiceMain.sLastTimeBalanceName, ERPServiceMain.sBalanceStartDateTime, iMainID);
                     ERPServiceMain.db.RunSql(sResult);
 
-                    InvokeSP_Calcu_StockDown(iMainID, 1);
+                    if (InvokeSP_Calcu_StockDown(iMainID, 1) == -1)
+                        return;
                 }
             }
             catch (Exception exp)
@@ -526,7 +528,8 @@ namespace GalveZo
                 ERPServiceMain.WriteLog("结存开始时间" + ERPServiceMain.sBalanceStartDateTime);
                 ERPServiceMain.WriteLog("结存结束时间" + ERPServiceMain.sBalanceEndDateTime);
 
-                InvokeSP_Calcu_StockDown(iBalanceMainID, 1);
+                if (InvokeSP_Calcu_StockDown(iBalanceMainID, 1) == -1)
+                    return;
             }
             ERPServiceMain.WriteLog(string.Format("{0}: 单次库存结存成功:{1}, 程序退出", DateTime.Now, ERPServiceMain.sThisTimeBalanceName));
         }
