@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Runtime.InteropServices;   //在此命名空间中指定了DllImport
-using System.Text;
 using System.Data;
 using System.Data.SqlClient;
 
@@ -13,8 +12,6 @@ using System.Configuration;
 
 
 using System.IO.Compression;
-using System.Data;
-using System.Data.SqlClient;
 
 using System.Web;
 using System.Web.Security;
@@ -24,8 +21,6 @@ using System.Web.UI.WebControls.WebParts;
 using System.Web.UI.HtmlControls;
 
 using System.Xml;
-
-using System.Text;
 
 
 public class TiCommFuncs
@@ -97,22 +92,15 @@ public class TiCommFuncs
     private static byte[] Keys = { 0x01, 0x02, 0x03, 0x04, 0x05, 0x06, 0x07, 0x08 };
     public static string EncryptDES(string encryptString, string encryptKey)
     {
-        try
-        {
-            byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
-            byte[] rgbIV = Keys;
-            byte[] inputByteArray = Encoding.UTF8.GetBytes(encryptString);
-            DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
-            MemoryStream mStream = new MemoryStream();
-            CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
-            cStream.Write(inputByteArray, 0, inputByteArray.Length);
-            cStream.FlushFinalBlock();
-            return Convert.ToBase64String(mStream.ToArray());
-        }
-        catch
-        {
-            throw;
-        }
+        byte[] rgbKey = Encoding.UTF8.GetBytes(encryptKey.Substring(0, 8));
+        byte[] rgbIV = Keys;
+        byte[] inputByteArray = Encoding.UTF8.GetBytes(encryptString);
+        DESCryptoServiceProvider dCSP = new DESCryptoServiceProvider();
+        MemoryStream mStream = new MemoryStream();
+        CryptoStream cStream = new CryptoStream(mStream, dCSP.CreateEncryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+        cStream.Write(inputByteArray, 0, inputByteArray.Length);
+        cStream.FlushFinalBlock();
+        return Convert.ToBase64String(mStream.ToArray());
     }
 
 
@@ -121,22 +109,15 @@ public class TiCommFuncs
     #region "DecryptDES"
     public static string DecryptDES(string decryptString, string decryptKey)
     {
-        try
-        {
-            byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8));
-            byte[] rgbIV = Keys;
-            byte[] inputByteArray = Convert.FromBase64String(decryptString);
-            DESCryptoServiceProvider DCSP = new DESCryptoServiceProvider();
-            MemoryStream mStream = new MemoryStream();
-            CryptoStream cStream = new CryptoStream(mStream, DCSP.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
-            cStream.Write(inputByteArray, 0, inputByteArray.Length);
-            cStream.FlushFinalBlock();
-            return Encoding.UTF8.GetString(mStream.ToArray(), 0, mStream.ToArray().Length);
-        }
-        catch
-        {
-            throw;
-        }
+        byte[] rgbKey = Encoding.UTF8.GetBytes(decryptKey.Substring(0, 8));
+        byte[] rgbIV = Keys;
+        byte[] inputByteArray = Convert.FromBase64String(decryptString);
+        DESCryptoServiceProvider DCSP = new DESCryptoServiceProvider();
+        MemoryStream mStream = new MemoryStream();
+        CryptoStream cStream = new CryptoStream(mStream, DCSP.CreateDecryptor(rgbKey, rgbIV), CryptoStreamMode.Write);
+        cStream.Write(inputByteArray, 0, inputByteArray.Length);
+        cStream.FlushFinalBlock();
+        return Encoding.UTF8.GetString(mStream.ToArray(), 0, mStream.ToArray().Length);
     }
 
 
@@ -270,8 +251,6 @@ public class TiCommFuncs
         paraspo[1].Direction = ParameterDirection.Output;
         SqlCommand.Parameters.Add(paraspo[1]);
         SqlCommand.ExecuteNonQuery();
-        string smm;
-        smm = paraspo[1].Value.ToString();
         return paraspo[1].Value.ToString().PadLeft(iNoLength, '0');
     }
     #endregion
@@ -509,7 +488,6 @@ public class TiCommFuncs
         {
             conn.Open();
             SqlDataAdapter  sda = new SqlDataAdapter (sql, conn);
-            DataSet sds = new DataSet();
             sda.Fill(ds);
             conn.Close();
         }
