@@ -13,10 +13,10 @@ namespace GalveZo
             string sSql = string.Format("select IsNull(IsDone,'False') as IsDone from {0} where DownYear={1} and DownMonth={2}",
                 sTblName, iYear.ToString(), iMonth.ToString());
 
-            DataTable iTable=ERPServiceMain.db.GetTable(sSql);
+            DataTable dt=ERPServiceMain.db.GetTable(sSql);
             // A missing row and a row whose IsDone is NULL both read as not done; bExist then
             // tells the caller whether the row exists at all.
-            if (iTable.Rows.Count>0&&Convert.ToBoolean(iTable.Rows[0]["IsDone"]))
+            if (dt.Rows.Count>0&&Convert.ToBoolean(dt.Rows[0]["IsDone"]))
             {
                 return true;
             }
@@ -24,7 +24,7 @@ namespace GalveZo
             {
                 // Set only on the false path, so when true is returned bExist stays false even
                 // though the row exists.
-                bExist = iTable.Rows.Count > 0;
+                bExist = dt.Rows.Count > 0;
                 return false;
             }
 
@@ -40,14 +40,14 @@ namespace GalveZo
             string sSql = "select IsNull(IsDone,'False') as IsDone from {0} where DownYear={1} and DownMonth={2} and EvalYear={3} and EvalMonth={4}";
             sSql = string.Format(sSql, sTblName, iYear.ToString(), iMonth.ToString(), iEvalYear.ToString(), iEvalMonth.ToString());
 
-            DataTable iTable = ERPServiceMain.db.GetTable(sSql);
-            if (iTable.Rows.Count > 0 && Convert.ToBoolean(iTable.Rows[0]["IsDone"]))
+            DataTable dt = ERPServiceMain.db.GetTable(sSql);
+            if (dt.Rows.Count > 0 && Convert.ToBoolean(dt.Rows[0]["IsDone"]))
             {
                 return true;
             }
             else
             {
-                bExist = iTable.Rows.Count > 0;
+                bExist = dt.Rows.Count > 0;
                 return false;
             }
 
