@@ -125,7 +125,7 @@ namespace GalveZo
         public static void WriteIniKeys(string section, string key, string value, string fileName)
         {
             string sPath = ERPServiceMain.GetWindowsServiceInstallPath(ERPServiceMain.sGbServiceName);
-            long result = WritePrivateProfileString(section, key, value, sPath + "\\" + fileName);
+            WritePrivateProfileString(section, key, value, sPath + "\\" + fileName);
         }
         public static void WriteLog(string str)
         {
@@ -204,10 +204,10 @@ namespace GalveZo
                 beat = double.Parse(ERPServiceMain.ReadString("Option", "TimerInterval", "10", "ServiceCfg.ini"));
                 beatc = double.Parse(ERPServiceMain.ReadString("Option", "TimerIntervalCost", "0", "ServiceCfg.ini"));
                 string s = ERPServiceMain.ReadString("Option", "ShowDetail", "0", "ServiceCfg.ini");
-                bAutoStockDown = ERPServiceMain.ReadString("Option", "AutoStockDown", "1", "ServiceCfg.ini") == "1" ? true : false;
-                bStockDownByDay = ERPServiceMain.ReadString("Option", "StockDownByDay", "1", "ServiceCfg.ini") == "1" ? true : false;
-                bSingleCalcu= ERPServiceMain.ReadString("Option", "SingleCalcu", "0", "ServiceCfg.ini") == "1" ? true : false;
-                ERPServiceMain.bShowDetail = s == "1" ? true : false;
+                bAutoStockDown = ERPServiceMain.ReadString("Option", "AutoStockDown", "1", "ServiceCfg.ini") == "1";
+                bStockDownByDay = ERPServiceMain.ReadString("Option", "StockDownByDay", "1", "ServiceCfg.ini") == "1";
+                bSingleCalcu= ERPServiceMain.ReadString("Option", "SingleCalcu", "0", "ServiceCfg.ini") == "1";
+                ERPServiceMain.bShowDetail = s == "1";
                 sBalanceMainID = ERPServiceMain.ReadString("Option", "BalanceMainID", "0", "ServiceCfg.ini");			
             }
             catch (Exception ex)

@@ -13,7 +13,6 @@ namespace GalveZo
     {
         //设定按月的结存是按税前还是税后价格结存
         public static string sPriceField = "PriceWithoutTax";
-        private static bool bStart = false;
         private static bool bByMonth = false;
 
         private static string SqlText(string sValue)
@@ -58,7 +57,7 @@ namespace GalveZo
                 string sDownRowID = dr["id"].ToString();
                 string sStartDate = ERPServiceMain.sBalanceStartDateTime;
                 string sExitDate = ERPServiceMain.sBalanceEndDateTime;
-                double dRemainQty, dRemainWt, dRemainPrice, dRemainMoney;
+                double dRemainMoney;
                 double dStockInQty, dStockInWt, dStockInMoney;
                 double dStockOutQty, dStockOutWt, dStockOutMoney;
                 double dInFacOutQty, dInFacOutWt, dInFacOutMoney;
@@ -66,17 +65,15 @@ namespace GalveZo
                 double dAllocInMoney, dAllocOutMoney;
                 double dLastMonthQty, dLastMonthWt, dLastMonthPrice, dLastMonthMoney;
                 double dStockPrice_Input;
-                bool bNoPartNo;
 
                 dLastMonthQty = dLastMonthWt = dLastMonthPrice = dLastMonthMoney = 0.0;
-                dStockOutMoney = dStockOutWt = dStockOutQty = 0.0;;
-                dRemainPrice = dStockInMoney = dStockInWt = dStockInQty = 0.0;
+                dStockOutMoney = dStockOutWt = dStockOutQty = 0.0;
+                dStockInMoney = dStockInWt = dStockInQty = 0.0;
                 dInFacOutMoney = dInFacOutWt = dInFacOutQty = 0.0;
                 dInFacInMoney = dInFacInWt = dInFacInQty = 0.0;
                 dAllocInMoney = dAllocOutMoney = 0.0;
 
-                bNoPartNo = false;
-                bNoPartNo = GetLastTimeBalanceQtyAndMoney(sPartNo, dr["StockCode"].ToString(), ref dLastMonthQty, ref dLastMonthWt, ref dLastMonthPrice);
+                GetLastTimeBalanceQtyAndMoney(sPartNo, dr["StockCode"].ToString(), ref dLastMonthQty, ref dLastMonthWt, ref dLastMonthPrice);
                 // Opening money is weight times price, not quantity times price, to match the
                 // weight-based average below.
                 dLastMonthMoney = dLastMonthWt * dLastMonthPrice;
