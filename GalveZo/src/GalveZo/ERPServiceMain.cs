@@ -98,13 +98,9 @@ namespace GalveZo
         public static double TigerStr2Float(string s)
         {
             double d = 0;
-            try
-            {
-                // Parses as float first, so the value keeps only single precision before widening
-                // to double; an empty string yields 0.
-                if (s != "") d = float.Parse(s);
-            }
-            finally { }
+            // Parses as float first, so the value keeps only single precision before widening
+            // to double; an empty string yields 0.
+            if (s != "") d = float.Parse(s);
             return d;
         }
 
